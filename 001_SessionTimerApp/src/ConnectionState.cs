@@ -1,0 +1,12 @@
+namespace SessionTimer.App;
+
+/// <summary>The states the connection indicator distinguishes.</summary>
+public enum ConnectionState
+{
+    /// <summary>
+    /// Listed in order of increasing activity.
+    /// </summary>
+    Waiting,
+    Connected,
+    Active,
+}
