@@ -71,7 +71,7 @@ public sealed class SessionTracker
     public Announcement? Update(in TelemetrySnapshot snapshot, TimeSpan now, TimerOptions options)
     {
         var remaining = snapshot.SessionTimeRemain;
-        Mode = IsUnlimited(remaining) ? SessionTimeMode.Unlimited : SessionTimeMode.Limited;
+        Mode = IsUnlimited(remaining) ? SessionTimeMode.Unlimited : SessionTimeMode.Timed;
 
         // A backwards jump of SessionTime beyond the tolerance counts as a restart even with the
         // same SessionNum.
