@@ -362,7 +362,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     private void PlayTest()
     {
         // Announced as a lap announcement, not an alarm.
-        _speech.Announce(AnnouncementFormatter.FormatTest(_settings.Language), AnnouncementKind.Lap);
+        _speech.Announce(AnnouncementFormatter.FormatTest(_settings.Language), AnnouncementKind.LapRemaining);
     }
 
     private void RefreshAudioLists()

@@ -79,7 +79,7 @@ public sealed class SpeechAnnouncer : IAnnouncer, IDisposable
         foreach (var request in _queue.GetConsumingEnumerable())
         {
             // Skip a stale lap call: it has long been acted on already.
-            if (request.Kind == AnnouncementKind.Lap &&
+            if (request.Kind == AnnouncementKind.LapRemaining &&
                 Environment.TickCount64 - request.EnqueuedAt > MaxLapAnnouncementAge.TotalMilliseconds)
             {
                 continue;
