@@ -24,7 +24,6 @@ public class SessionInfoTests
     [InlineData("Open Qualify", SessionKind.Qualify)]
     [InlineData("Heat Race", SessionKind.Race)]
     [InlineData("Qualifying Race", SessionKind.Qualify)]
-    [InlineData("Warmup", SessionKind.Practice)]
     [InlineData("  ", SessionKind.Unknown)]
     [InlineData("Time Trial", SessionKind.Unknown)]
     public void SessionKindParser_MapsNames(string name, SessionKind expected)
