@@ -102,7 +102,7 @@ public sealed class SessionTracker
             && (!options.OnlyWhenOnTrack || snapshot.IsOnTrack);
 
         // The smallest due alarm wins — with alarms at 5, 7 and 10 minutes and a
-        // remaining time of 6:30 that is 7, not 10; the message must match the time.
+        // remaining time of 6:45 that is 7, not 10; the message must match the time.
         int? alarm = null;
         // Highest first, so a lower due alarm overwrites a higher one in alarm.
         foreach (var minute in options.AlarmMinutes
